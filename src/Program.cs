@@ -56,10 +56,9 @@ namespace Fix_Corrupted_Icons
       Console.Write("> Purging file... ");
       try
       {
-        // The cache path is built by appending to the roaming AppData folder and swapping
-        // "\Roaming" for "\Local". Any exception, such as the file being locked, is reported and
-        // turns into false, so Explorer is left running.
-        File.Delete((Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\IconCache.db").Replace(@"\Roaming", @"\Local"));
+        // The cache is in the local AppData folder. Any exception, such as the file being locked, is
+        // reported and turns into false, so Explorer is left running.
+        File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\IconCache.db");
         Console.WriteLine("Done.");
         return true;
       }

@@ -11,14 +11,15 @@ shells() { for p in /proc/[0-9]*; do alive ${p#/proc/} && echo ${p#/proc/}; done
 see() { for i in $(seq 100); do pane | grep -qF -- "$1" && return; sleep 0.1; done; echo "not seen: $1"; return 1; }
 
 # start NAME [dir]: the program copied to NAME in a new profile whose cache is a file (or a
-# folder), a first shell started from here, so that it is reaped once killed, and the program.
+# folder) and whose roaming folder is redirected, a first shell started from here, so that it is
+# reaped once killed, and the program.
 start()
 {
   prof=$(mktemp -d) && cache=$prof/AppData/Local/IconCache.db && mkdir -p "${cache%/*}"
   if [ "$2" = dir ]; then mkdir "$cache"; else echo old > "$cache"; fi
   cp bin/iconfix.exe "$prof/$1"
   "$stub" & first=$!
-  t new-session -d -x 100 -y 20 "windir=${stub%/*} XDG_CONFIG_HOME='$prof\\AppData\\Roaming' MONO_IOMAP=all mono '$prof/$1'; echo ended; sleep 60"
+  t new-session -d -x 100 -y 20 "windir=${stub%/*} XDG_CONFIG_HOME='$prof/Redirected' XDG_DATA_HOME='$prof\\AppData\\Local' MONO_IOMAP=all mono '$prof/$1'; echo ended; sleep 60"
 }
 
 # Ends what the test started and waits until its shells are gone, zombies too.
