@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -42,7 +43,9 @@ namespace Fix_Corrupted_Icons
       Console.Write("> Restarting process... ");
       // Every explorer process is killed, including the desktop shell, so all Explorer windows and
       // running file operations end.
-      foreach (Process P in new List<Process>(Process.GetProcessesByName("explorer"))) P.Kill();
+      // Each is waited for; one that has exited or can't be ended is passed over.
+      foreach (Process P in new List<Process>(Process.GetProcessesByName("explorer")))
+        try { P.Kill(); while (!P.HasExited) Thread.Sleep(10); } catch (InvalidOperationException) { } catch (Win32Exception) { }
       Thread.Sleep(100);
       List<Process> Check = new List<Process>(Process.GetProcessesByName("explorer"));
       // Explorer is started again only if none came back within the 100 ms wait, so two shells are
