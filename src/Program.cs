@@ -59,8 +59,9 @@ namespace Fix_Corrupted_Icons
       Console.Write("> Purging file... ");
       try
       {
-        // The cache is in the local AppData folder. Any exception, such as the file being locked, is
-        // reported and turns into false, so Explorer is left running.
+        // The cache is in the local AppData folder, which a redirected roaming folder can't give by swapping
+        // "\Roaming" for "\Local". Any exception, such as the file being locked, is reported and
+        // turns into false, so Explorer is left running.
         File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\IconCache.db");
         Console.WriteLine("Done.");
         return true;
