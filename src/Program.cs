@@ -66,9 +66,9 @@ namespace Fix_Corrupted_Icons
         Console.WriteLine("Done.");
         return true;
       }
-      catch (Exception _)
+      catch (Exception ex)
       {
-        Console.WriteLine("Failed. " + _.Message);
+        Console.WriteLine("Failed. " + ex.Message);
         return false;
       }
     }
