@@ -77,7 +77,7 @@ namespace Fix_Corrupted_Icons
     /// Keys already waiting are discarded first, so a key pressed earlier cannot count as the
     /// confirmation.
     /// </summary>
-    private static void Block(ConsoleKey param_continue_key)
-    { ConsoleKeyInfo key; do { while (Console.KeyAvailable) Console.ReadKey(true); key = Console.ReadKey(true); } while (key.Key != param_continue_key); Console.WriteLine(); }
+    private static void Block(ConsoleKey continueKey)
+    { ConsoleKeyInfo key; do { while (Console.KeyAvailable) Console.ReadKey(true); key = Console.ReadKey(true); } while (key.Key != continueKey); Console.WriteLine(); }
   }
 }
