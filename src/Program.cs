@@ -44,7 +44,7 @@ namespace Fix_Corrupted_Icons
       // Every explorer process is killed, including the desktop shell, so all Explorer windows and
       // running file operations end.
       // Each is waited for; one that has exited or can't be ended is passed over.
-      foreach (Process P in new List<Process>(Process.GetProcessesByName("explorer")))
+      foreach (Process P in Process.GetProcessesByName("explorer"))
         try { P.Kill(); while (!P.HasExited) Thread.Sleep(10); } catch (InvalidOperationException) { } catch (Win32Exception) { }
       Thread.Sleep(100);
       List<Process> Check = new List<Process>(Process.GetProcessesByName("explorer"));
